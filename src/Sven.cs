@@ -145,6 +145,11 @@ namespace SvenMod
         }
     }
 
+    /// <summary>
+    /// The body's skin indices: the Collector skin is the Arcana model.
+    /// </summary>
+    internal enum SvenSkin : byte { Default, Collector }
+
     internal static class SvenSurvivor
     {
         public const string PREFIX = "SVEN_";

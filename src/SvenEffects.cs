@@ -9,6 +9,11 @@ using UnityEngine.Rendering;
 
 namespace SvenMod
 {
+    /// <summary>
+    /// The effects that SvenEffects plays; sent over the network as one byte.
+    /// </summary>
+    internal enum SvenEffect : byte { Slash, StrengthSlash, Momentum, HammerImpact, Warcry, StrengthCast, Bkb, Blink }
+
     internal static class SvenEffects
     {
         internal static readonly Color Ivory = new Color(1f, 0.87f, 0.48f);

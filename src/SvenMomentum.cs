@@ -58,6 +58,18 @@ internal static class SvenMomentumNetwork
     }
 }
 
+/// <summary>
+/// One turn of a Momentum Cleave, as the server runs it.
+/// </summary>
+internal struct SvenMomentumShot
+{
+    internal CharacterBody body;
+    internal uint cast;
+    internal int index;
+    internal float speed;
+    internal Vector3 direction;
+}
+
 public sealed class SvenMomentumMessage : INetMessage, ISerializableObject
 {
     private NetworkInstanceId body;

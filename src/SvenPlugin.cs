@@ -48,6 +48,7 @@ namespace SvenMod
             SvenHooks.Init();
             SvenEffects.RegisterNetwork();
             SvenAudio.Init();
+            SvenLookingGlass.Init();
             new ContentPacks().Initialize();
             Log.Info("Sven 0.2.1 initialized; independent content pack loading.");
         }

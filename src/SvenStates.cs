@@ -237,7 +237,7 @@ namespace SvenMod
                 }
 
                 controller.speedMemory.Clear();
-                SvenEffects.Broadcast(SvenEffect.Blink, characterBody, position, transform.position);
+                SvenEffects.Broadcast(SvenEffect.Blink, characterBody, position, transform.position, 1f);
             }
         }
 
