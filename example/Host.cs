@@ -161,7 +161,10 @@ namespace Example
                 case "objects":
                     foreach (GameObject gameObject in Engine.SceneObjects)
                         if (!gameObject.transform.parent && (w.Length < 2 || gameObject.name.IndexOf(w[1], StringComparison.OrdinalIgnoreCase) >= 0))
+                        {
                             Console.WriteLine($"  {gameObject.name} at {V(gameObject.transform.position)}");
+                            if (w.Length > 1) Children(gameObject.transform, "    ");
+                        }
                     break;
                 case "lang":
                     Language.SetCurrentLanguage(w[1]);
@@ -227,12 +230,77 @@ namespace Example
                 foreach (GenericSkill skill in gameObject.GetComponents<GenericSkill>().Where(s => s.skillFamily))
                     Console.WriteLine($"  {SlotName(body, skill)}: {string.Join(", ", skill.skillFamily.variants.Select(v => Language.GetString(v.skillDef.skillNameToken) + (v.skillDef == skill.skillDef ? "*" : "")))}" +
                         $" stock {skill.stock} cooldown {F(skill.cooldownRemaining)}");
-                Console.WriteLine($"  skin {body.skinIndex}, animator {Animator(body.modelLocator.animator)}");
+                CharacterModel characterModel = body.modelLocator.modelTransform.GetComponent<CharacterModel>();
+                SkinnedMeshRenderer main = characterModel ? characterModel.mainSkinnedMeshRenderer : null;
+                Console.WriteLine($"  skin {body.skinIndex}, animator {Animator(body.modelLocator.animator)}" +
+                    (main ? $", main renderer {main.transform.parent.name}/{main.name}" : ""));
+                if (characterModel && characterModel.temporaryOverlays.Count > 0)
+                    Console.WriteLine("  overlays: " + string.Join(", ", characterModel.temporaryOverlays.Select(o => o.originalMaterial.name)));
             }
             Transform model = body ? body.modelLocator.modelTransform : gameObject.transform;
             foreach (Transform visual in model)
                 if (visual.GetComponent<Animator>() is Animator animator && animator)
-                    Console.WriteLine($"  visual {visual.name} {(visual.gameObject.activeSelf ? "active" : "hidden")}: {Animator(animator)} speed {F(animator.speed)} scale {V(visual.localScale)}");
+                {
+                    Console.WriteLine($"  visual {visual.name} {(visual.gameObject.activeSelf ? "active" : "hidden")}: {Animator(animator)} speed {F(animator.speed)} scale {V(visual.localScale)} entered {F(animator.stateSince)}");
+                    if (!visual.gameObject.activeSelf) continue;
+                    var block = new MaterialPropertyBlock();
+                    foreach (SkinnedMeshRenderer renderer in visual.GetComponentsInChildren<SkinnedMeshRenderer>(true).Where(r => r.gameObject.activeInHierarchy))
+                    {
+                        renderer.GetPropertyBlock(block);
+                        Texture texture = block.GetTexture("_MainTex");
+                        Console.WriteLine($"    renderer {renderer.name} {(renderer.enabled ? "on" : "off")}" +
+                            (texture ? $", texture {texture.name}, emission {C(block.GetColor("_EmColor"))}" : ""));
+                    }
+                    Children(visual, "    ");
+                }
+        }
+
+        private static string C(Color c) => $"({F(c.r)}, {F(c.g)}, {F(c.b)})";
+
+        /// <summary>
+        /// Prints the active children that render something (not skinned meshes: show prints those),
+        /// one a line, with a run of names that differ only in a number folded into one line.
+        /// </summary>
+        private static void Children(Transform parent, string indent)
+        {
+            foreach (var run in Runs(parent, t => !t.GetComponent<SkinnedMeshRenderer>() && t.GetComponentInChildren<Renderer>()))
+                Console.WriteLine(indent + run);
+        }
+
+        private static List<string> Runs(Transform parent, Func<Transform, bool> shown, int depth = 0)
+        {
+            var runs = new List<(string key, string name, string text, int count, float min, float max)>();
+            foreach (Transform child in parent)
+            {
+                if (!child.gameObject.activeSelf || !shown(child)) continue;
+                string key = child.name.TrimEnd("0123456789".ToCharArray()).TrimEnd(), text = Describe(child, depth);
+                float size = child.GetComponent<MeshFilter>() is MeshFilter filter && filter && filter.sharedMesh ? filter.sharedMesh.bounds.size.magnitude : -1f;
+                if (runs.Count > 0 && runs[^1].key == key && runs[^1].text == text)
+                    runs[^1] = (key, key, text, runs[^1].count + 1, Mathf.Min(runs[^1].min, size), Mathf.Max(runs[^1].max, size));
+                else runs.Add((key, child.name, text, 1, size, size));
+            }
+            return runs.Select(r => (r.count > 1 ? $"{r.key} x{r.count}" : r.name) + r.text +
+                (r.min < 0f ? "" : $" over {F(r.min)}" + (F(r.max) != F(r.min) ? ".." + F(r.max) : ""))).ToList();
+        }
+
+        /// <summary>
+        /// What an object renders: line points, a trail, a light, mesh vertices (Runs adds the mesh's
+        /// size); or what it holds, and how far it is turned.
+        /// </summary>
+        private static string Describe(Transform t, int depth)
+        {
+            var parts = new List<string>();
+            if (t.GetComponent<LineRenderer>() is LineRenderer line && line) parts.Add($"{line.positionCount} points{(line.enabled ? "" : " off")}");
+            if (t.GetComponent<TrailRenderer>() is TrailRenderer trail && trail) parts.Add(trail.emitting ? "trail" : "trail fading");
+            if (t.GetComponent<Light>() is Light light && light) parts.Add($"light {F(light.intensity)}");
+            if (t.GetComponent<MeshFilter>() is MeshFilter filter && filter && filter.sharedMesh) parts.Add($"{filter.sharedMesh.vertexCount} vertices");
+            if (t.childCount > 0 && parts.Count == 0 && depth < 2)
+            {
+                Quaternion q = t.localRotation;
+                float turned = 2f * Mathf.Acos(Mathf.Min(1f, Mathf.Abs(q.w))) * Mathf.Rad2Deg;
+                parts.Add(string.Join(", ", Runs(t, c => true, depth + 1)) + (turned > 0.01f ? $", turned {F(turned)}" : ""));
+            }
+            return parts.Count > 0 ? ": " + string.Join(", ", parts) : "";
         }
 
         private static string Animator(Animator animator) =>

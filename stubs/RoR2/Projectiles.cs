@@ -1,6 +1,6 @@
 // Stand-in for the game's projectiles (RoR2.Projectile): firing makes a copy of the prefab with its
 // owner, damage, crit and speed; it flies straight, ends after its lifetime, and its ghost follows
-// it and hears when it goes.
+// it and hears when it goes. A headless server (batch mode) puts up no ghost.
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Events;
@@ -47,7 +47,7 @@ namespace RoR2.Projectile
 
         private void Start()
         {
-            if (!ghostPrefab) return;
+            if (!ghostPrefab || Application.isBatchMode) return;
             ghost = Instantiate(ghostPrefab, transform.position, transform.rotation).GetComponent<ProjectileGhostController>();
             if (ghost) ghost.authorityTransform = ghostTransformAnchor ? ghostTransformAnchor : transform;
         }
