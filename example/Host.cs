@@ -21,6 +21,7 @@ namespace Example
         private readonly Dictionary<string, GameObject> named = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<GameObject, float> landingSpeed = new Dictionary<GameObject, float>();
         private CameraRigController rig;
+        private int messagesShown;
 
         public Host(bool lookingGlass = false, bool batchMode = false)
         {
@@ -185,6 +186,11 @@ namespace Example
                     foreach (var entry in ProcCoefficientData.skills.Where(e => e.Key.StartsWith("SVEN_")))
                         Console.WriteLine($"  {Language.GetString(entry.Key)}: proc coefficient {F(entry.Value)}" +
                             (ProcCoefficientData.skillsAdditional.TryGetValue(entry.Key, out string extra) ? extra.Replace("\n", " / ") : ""));
+                    break;
+                case "messages":
+                    foreach (var (destination, type, bytes) in R2API.Networking.NetworkingAPI.sent.Skip(messagesShown))
+                        Console.WriteLine($"  {type.Name} to {destination}: {Convert.ToHexString(bytes)}");
+                    messagesShown = R2API.Networking.NetworkingAPI.sent.Count;
                     break;
                 case "quit":
                     UnityEngine.Object.Destroy(Chainloader.ManagerObject);
