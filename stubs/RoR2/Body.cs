@@ -415,7 +415,7 @@ namespace RoR2
         {
             float dt = Time.fixedDeltaTime;
             bool forcedAir = Motor && Time.fixedTime < Motor.ungroundUntil;
-            if (isGrounded && (forcedAir || velocity.y > 0f)) isGrounded = false;
+            if (isGrounded && (forcedAir || velocity.y > 0f || transform.position.y > 0f)) isGrounded = false;
             Vector3 target = moveDirection * (body ? body.moveSpeed : 0f);
             Vector3 flat = new Vector3(velocity.x, 0f, velocity.z);
             if (isGrounded || moveDirection != Vector3.zero)

@@ -51,13 +51,9 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)Clone(original, parent, worldPositionStays, false);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T clone = Instantiate(original);
-            Transform transform = clone is GameObject g ? g.transform : (clone as Component)?.transform;
-            if (transform) { transform.position = position; transform.rotation = rotation; }
-            return clone;
-        }
+        /// <summary>The clone is placed before its scripts wake, as in the engine.</summary>
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+            (T)Clone(original, null, false, false, (position, rotation));
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t)
@@ -79,7 +75,7 @@ namespace UnityEngine
         /// the source hierarchy pointed at its clone. asPrefab keeps the clone out of the scene, so
         /// no script on it runs until it is instantiated in turn.
         /// </summary>
-        internal static Object Clone(Object original, Transform parent, bool worldPositionStays, bool asPrefab)
+        internal static Object Clone(Object original, Transform parent, bool worldPositionStays, bool asPrefab, (Vector3, Quaternion)? place = null)
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -97,6 +93,7 @@ namespace UnityEngine
             root.name = source.name + "(Clone)";
             root.m_IsPrefab = asPrefab;
             if (parent) root.transform.SetParent(parent, worldPositionStays);
+            if (place is (Vector3 position, Quaternion rotation)) { root.transform.position = position; root.transform.rotation = rotation; }
             Engine.Refresh(root);
             return map[original];
         }
