@@ -53,6 +53,7 @@ namespace SvenMod.Tests
             Assert.Contains("SvenHammerGhost(Clone) at (0, 1.89, 3.2)", flying);
             string blast = Game.Run("tick 0.4", "objects Hammer", "show first", "show near");
             Assert.Equal(new[] { "first took 72", "near took 72" }, Hits(blast));
+            // At x 0 only the blast is left: the hammer and its ghost are gone.
             Assert.DoesNotContain("(0, 1.89", blast.Replace("HammerImpact at (0, 1.89, 15.21)", ""));
             Assert.Contains("HammerImpact at (100, 1.89, 9.2)", blast);
             Assert.Equal(2, Count(blast, "Body StunState"));
