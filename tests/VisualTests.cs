@@ -76,7 +76,7 @@ namespace SvenMod.Tests
             Assert.Contains("Storm Bolt source tail x3: trail", Part("objects Hammer"));
             Assert.Contains("Hammer golden flight envelope: 425 vertices", Part("objects Hammer"));
             // The hammer bursts where it ends its flight; its trails outlive its ghost briefly.
-            Assert.Matches(@"Sven HammerImpact at \(0, 1.89, 7\d[.\d]*\)\s+Hammer spherical pressure front: 1625 vertices", Part("objects Hammer", 1));
+            Assert.Matches(@"Sven HammerImpact at \(0, 1.89, 80\)\s+Hammer spherical pressure front: 1625 vertices", Part("objects Hammer", 1));
             Assert.DoesNotContain("Ghost", Part("objects Hammer", 1));
             Assert.Contains("Storm Bolt source tail 2 at", Part("objects tail"));
             Assert.Equal("objects tail", Part("objects tail", 1).Trim());
