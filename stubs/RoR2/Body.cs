@@ -42,7 +42,6 @@ namespace RoR2
         internal float aimTimer;
 
         public float maxHealth { get; private set; }
-        public float regen { get; private set; }
         public float armor { get; private set; }
         public float moveSpeed { get; private set; }
         public float damage { get; private set; }
@@ -95,7 +94,6 @@ namespace RoR2
             RecalculateStatsAPI.StatHookEventArgs args = RecalculateStatsAPI.Collect(this);
             float oldMax = maxHealth;
             maxHealth = baseMaxHealth + levelMaxHealth * (level - 1f);
-            regen = baseRegen + levelRegen * (level - 1f);
             armor = baseArmor + args.armorAdd;
             moveSpeed = (baseMoveSpeed + levelMoveSpeed * (level - 1f)) * (1f + args.moveSpeedMultAdd) * (sprinting ? sprintingSpeedMultiplier : 1f);
             damage = baseDamage + levelDamage * (level - 1f);
@@ -215,11 +213,10 @@ namespace RoR2
         {
             this.damageInfo = damageInfo; this.victim = victim; this.damageDealt = damageDealt;
             victimBody = victim ? victim.body : null;
-            attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
         }
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
-        public readonly CharacterBody victimBody, attackerBody;
+        public readonly CharacterBody victimBody;
         public readonly float damageDealt;
     }
 
@@ -394,16 +391,12 @@ namespace RoR2
 
     public class CharacterMotor : MonoBehaviour
     {
-        public struct HitGroundInfo { public Vector3 velocity, position; }
-        public delegate void HitGroundDelegate(ref HitGroundInfo hitGroundInfo);
-
         public KinematicCharacterMotor Motor;
         public Vector3 velocity, moveDirection;
         public float mass = 100f, acceleration = 80f, airControl = 0.25f;
         public bool useGravity = true;
         public int jumpCount;
         public bool isGrounded { get; private set; } = true;
-        public event HitGroundDelegate onHitGroundAuthority;
         private CharacterBody body;
 
         private void Awake() => body = GetComponent<CharacterBody>();
@@ -426,12 +419,7 @@ namespace RoR2
             if (position.y <= 0f && velocity.y <= 0f)
             {
                 position.y = 0f;
-                if (!isGrounded && !forcedAir)
-                {
-                    var hit = new HitGroundInfo { velocity = velocity, position = position };
-                    isGrounded = true;
-                    onHitGroundAuthority?.Invoke(ref hit);
-                }
+                if (!forcedAir) isGrounded = true;
                 velocity.y = 0f;
             }
             transform.position = position;
@@ -490,7 +478,6 @@ namespace RoR2
     /// <summary>The Huntress's target tracker, on the body that the plug-in clones and removes it from.</summary>
     public class HuntressTracker : MonoBehaviour
     {
-        public float maxTrackingDistance = 60f;
     }
 }
 

@@ -63,7 +63,6 @@ namespace RoR2.ContentManagement
         public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
         public delegate void CollectContentPackProvidersDelegate(AddContentPackProviderDelegate addContentPackProvider);
         public static event CollectContentPackProvidersDelegate collectContentPackProviders;
-        public static ContentPack[] allLoadedContentPacks { get; private set; } = new ContentPack[0];
 
         /// <summary>The game's content loading, which the host starts once the plug-ins are loaded.</summary>
         public static void LoadContentPacks()
@@ -80,7 +79,6 @@ namespace RoR2.ContentManagement
                 packs.Add(args.output);
             }
             foreach (IContentPackProvider provider in providers) Run(provider.FinalizeAsync(new FinalizeAsyncArgs()));
-            allLoadedContentPacks = packs.ToArray();
             BuffCatalog.SetBuffDefs(RoR2Content.buffDefs.Concat(packs.SelectMany(p => p.buffDefs)));
             BodyCatalog.SetBodyPrefabs(RoR2Content.bodyPrefabs.Concat(packs.SelectMany(p => p.bodyPrefabs)));
             SurvivorCatalog.allSurvivorDefs = packs.SelectMany(p => p.survivorDefs).ToArray();

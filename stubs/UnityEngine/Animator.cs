@@ -69,7 +69,5 @@ namespace UnityEngine
 
         public void SetBool(string name, bool value) => values[name] = value;
         public void SetFloat(string name, float value) => values[name] = value;
-        public bool GetBool(string name) => values.TryGetValue(name, out object v) && v is bool b && b;
-        public float GetFloat(string name) => values.TryGetValue(name, out object v) && v is float f ? f : 0f;
     }
 }

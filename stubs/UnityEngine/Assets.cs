@@ -117,7 +117,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     public struct AsyncOperationHandle<TObject>
     {
         internal TObject result;
-        public TObject Result => result;
         public TObject WaitForCompletion() => result;
     }
 }
@@ -144,7 +143,6 @@ namespace UnityEngine.AddressableAssets
     {
         [SerializeField] private string m_AssetGUID;
         public AssetReference(string guid) { m_AssetGUID = guid; }
-        public string AssetGUID => m_AssetGUID;
     }
 
     [Serializable]

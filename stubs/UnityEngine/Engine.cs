@@ -36,7 +36,6 @@ namespace UnityEngine
             Time.time = Time.fixedTime;
             Time.unscaledTime += StepSeconds;
             Time.deltaTime = StepSeconds;
-            Time.frameCount++;
             Run("FixedUpdate");
             Physics.Simulate(StepSeconds);
             Run("Update");
@@ -63,8 +62,9 @@ namespace UnityEngine
                 if (gameObject && !gameObject.transform.parent) Object.DestroyImmediate(gameObject);
         }
 
-        private static IEnumerable<Behaviour> Ordered() =>
-            live.ToArray().OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0);
+        private static readonly Dictionary<Type, int> order = new Dictionary<Type, int>();
+        private static IEnumerable<Behaviour> Ordered() => live.ToArray().OrderBy(b =>
+            order.TryGetValue(b.GetType(), out int value) ? value : order[b.GetType()] = b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0);
 
         private static void Run(string message)
         {
@@ -193,13 +193,10 @@ namespace UnityEngine
 
     public static class Debug
     {
-        /// <summary>Not an engine member: every exception that a script threw, for the host to report.</summary>
-        public static readonly List<Exception> exceptions = new List<Exception>();
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine("[Error] " + message);
         public static void LogException(Exception exception)
         {
-            exceptions.Add(exception);
             Console.WriteLine("[Exception] " + exception);
         }
     }
@@ -211,7 +208,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = Engine.StepSeconds;
         public static float fixedDeltaTime => Engine.StepSeconds;
         public static float unscaledTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }

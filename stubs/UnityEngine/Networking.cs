@@ -13,7 +13,6 @@ namespace UnityEngine.Networking
         [SerializeField] private uint m_Value;
         public NetworkInstanceId(uint value) { m_Value = value; }
         public uint Value => m_Value;
-        public bool IsEmpty() => m_Value == 0;
         public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
         public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.m_Value == b.m_Value;
         public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.m_Value != b.m_Value;
@@ -81,7 +80,6 @@ namespace UnityEngine.Networking
         public void Write(int value) => writer.Write(value);
         public void Write(uint value) => writer.Write(value);
         public void Write(float value) => writer.Write(value);
-        public void Write(string value) => writer.Write(value);
         public void Write(Vector3 value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); }
         public void Write(NetworkInstanceId value) => writer.Write(value.Value);
         public byte[] ToArray() => stream.ToArray();
@@ -96,7 +94,6 @@ namespace UnityEngine.Networking
         public int ReadInt32() => reader.ReadInt32();
         public uint ReadUInt32() => reader.ReadUInt32();
         public float ReadSingle() => reader.ReadSingle();
-        public string ReadString() => reader.ReadString();
         public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(reader.ReadUInt32());
     }
@@ -111,7 +108,6 @@ namespace UnityEngine.Events
     {
         [NonSerialized] private List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void Invoke()
         {
             foreach (UnityAction call in listeners.ToArray()) call();

@@ -32,7 +32,6 @@ namespace UnityEngine
         public string name { get => GetName(); set => SetName(value); }
         internal virtual string GetName() => m_Name;
         internal virtual void SetName(string value) => m_Name = value ?? "";
-        public int GetInstanceID() => m_InstanceID;
 
         // A destroyed object compares equal to null and converts to false, as in the engine.
         // C#'s own ?? and ?. see only a real null.
@@ -67,7 +66,6 @@ namespace UnityEngine
             else if (obj is Component c) Engine.DestroyComponent(c);
             else obj.m_Destroyed = true;
         }
-        public static void DontDestroyOnLoad(Object target) { }
 
         /// <summary>
         /// Clones an object. A GameObject is cloned with its whole hierarchy: components are new
@@ -297,7 +295,6 @@ namespace UnityEngine
             if (coroutine.Resume()) Engine.coroutines.Add(coroutine);
             return coroutine;
         }
-        public void StopAllCoroutines() => Engine.coroutines.RemoveAll(c => c.owner == this);
     }
 
     public class YieldInstruction { }

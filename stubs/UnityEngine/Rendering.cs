@@ -49,7 +49,6 @@ namespace UnityEngine
     {
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
         public static Texture2D blackTexture { get; } = new Texture2D(4, 4) { name = "UnityBlack" };
-        public static Texture2D whiteTexture { get; } = new Texture2D(4, 4) { name = "UnityWhite" };
     }
 
     public class Sprite : Object
@@ -65,7 +64,6 @@ namespace UnityEngine
     public class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         public void SetColor(string name, Color value) => values[name] = value;
         public void SetFloat(string name, float value) => values[name] = value;
@@ -73,7 +71,6 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => values[name] = value;
         public Color GetColor(string name) => values.TryGetValue(name, out object v) && v is Color c ? c : default;
         public float GetFloat(string name) => values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public Vector4 GetVector(string name) => values.TryGetValue(name, out object v) && v is Vector4 f ? f : default;
         public Texture GetTexture(string name) => values.TryGetValue(name, out object v) ? v as Texture : null;
     }
 
@@ -232,6 +229,5 @@ namespace UnityEngine
     {
         /// <summary>The camera now rendering; set only while OnWillRenderObject runs.</summary>
         public static Camera current { get; internal set; }
-        public float fieldOfView = 60f;
     }
 }
