@@ -96,10 +96,10 @@ namespace SvenMod.Tests
             string strong = Game.Run("tick 0.02", "show sven", "tick 0.24", "show sven");
             Assert.Equal(2, Count(strong, "buffs: SvenStrength"));
             Assert.Equal(2, Count(strong, "velocity (0, 0, 0)"));
-            Assert.Contains("God's Strength*, Momentum Cleave stock 0 cooldown 29.98", strong);
+            Assert.Contains("God's Strength*, Momentum Cleave stock 0 cooldown 30\n", strong);
             string swing = Game.Run("move sven 0 0 0", "tick 1", "skill sven primary", "tick 1", "show sven");
             Assert.Equal(new[] { "front took 180" }, Hits(swing));
-            Assert.Contains("cooldown 28.02", swing);
+            Assert.Contains("cooldown 28.04", swing);
             Assert.Contains("buffs: SvenStrength", Game.Run("tick 7.74", "show sven"));
             Assert.Contains("buffs: \n", Game.Run("tick 0.02", "show sven"));
         }

@@ -47,6 +47,7 @@ namespace RoR2
         public void SetNextState(EntityState newNextState) => nextState = newNextState;
         public void SetNextStateToMain() => SetNextState(EntityStateCatalog.InstantiateState(mainStateType));
         public bool HasPendingState() => nextState != null;
+        internal bool IsRunningOrNext(Type stateType) => state?.GetType() == stateType || nextState?.GetType() == stateType;
         public bool CanInterruptState(InterruptPriority interruptPriority) =>
             (nextState ?? state).GetMinimumInterruptPriority() <= interruptPriority;
         public bool SetInterruptState(EntityState newNextState, InterruptPriority interruptPriority)
@@ -163,11 +164,11 @@ namespace RoR2
             return true;
         }
 
-        /// <summary>Recharges one stock per interval; with beginSkillCooldownOnSkillEnd not while the skill's state runs.</summary>
+        /// <summary>Recharges one stock per interval; with beginSkillCooldownOnSkillEnd not while the skill's state is next or runs.</summary>
         private void FixedUpdate()
         {
             if (!skillDef || stock >= maxStock) return;
-            if (skillDef.beginSkillCooldownOnSkillEnd && stateMachine && stateMachine.state?.GetType() == skillDef.activationState.stateType) return;
+            if (skillDef.beginSkillCooldownOnSkillEnd && stateMachine && stateMachine.IsRunningOrNext(skillDef.activationState.stateType)) return;
             rechargeStopwatch += Time.fixedDeltaTime;
             if (rechargeStopwatch < skillDef.baseRechargeInterval) return;
             rechargeStopwatch -= skillDef.baseRechargeInterval;
