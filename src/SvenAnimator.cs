@@ -185,9 +185,10 @@ namespace SvenMod
             // Airborne picks Jump or Fall from the vertical velocity. On the ground, horizontal
             // speed above 0.15 means Run.
             string next = motor && !motor.isGrounded ? motor.velocity.y > 0f ? "Jump" : "Fall" : speed > 0.15f ? "Run" : "Idle";
-            // Run rate is speed divided by 7, clamped to 0.6..2. Speed 10.5 gives 1.5, and speed 3
-            // gives 0.6.
+            // Run rate is speed divided by 7, clamped to 0.6..2, and follows the speed while running.
+            // Speed 10.5 gives 1.5, and speed 3 gives 0.6.
             if (next != locomotion) Play(next, next == "Run" ? Mathf.Clamp(speed / 7f, 0.6f, 2f) : 1f);
+            else if (next == "Run") SetSpeed(Mathf.Clamp(speed / 7f, 0.6f, 2f));
         }
     }
 }

@@ -24,7 +24,7 @@ namespace SvenMod.Tests
         {
             string[] shown = Game.Run("display SvenBody", "tick 0.1", "show display", "tick 2.5", "show display",
                 "spawn sven SvenBody 0 0 0", "tick 1", "show sven",
-                "velocity sven 0 0 11.6", "move sven 0 0 1", "tick 0.02", "show sven",
+                "velocity sven 0 0 11.6", "move sven 0 0 1", "tick 0.02", "show sven", "tick 1", "show sven",
                 "move sven 0 0 0", "velocity sven 0 10 0", "tick 0.1", "show sven", "tick 1", "show sven", "tick 1",
                 "aim sven 0 0 1", "skill sven primary", "tick 0.6", "show sven",
                 "skin sven 1", "buff sven SvenBKB 1", "tick 0.5", "show sven", "tick 1", "skin sven 0", "tick 0.1", "show sven",
@@ -32,24 +32,25 @@ namespace SvenMod.Tests
             Assert.Contains("visual Default active: Default state DisplayIntro", shown[1]);
             Assert.Contains("Default state DisplayIdle speed 1", shown[2]);
             Assert.Contains("visual Default active: Default state Idle", shown[3]);
-            // Run plays at the speed over 7 taken when it starts: 10 / 7.
+            // Run plays at the speed over 7, and follows it: 10 / 7 at the start, 1 once slowed to a walk at 7.
             Assert.Contains("velocity (0, 0, 10)", shown[4]);
             Assert.Contains("Default state Run speed 1.43", shown[4]);
-            Assert.Contains("Default state Jump", shown[5]);
-            Assert.Contains("Default state Fall", shown[6]);
+            Assert.Contains("Default state Run speed 1 ", shown[5]);
+            Assert.Contains("Default state Jump", shown[6]);
+            Assert.Contains("Default state Fall", shown[7]);
             // The echo swing replays the next attack in half the swing: the clip is stretched to speed 2.
-            Assert.Contains("Default state Attack2 speed 2 ", shown[7]);
-            Assert.Contains("skin 1, animator Arcana state Idle, main renderer Arcana/mesh_body", shown[8]);
-            Assert.Contains("visual Default hidden", shown[8]);
-            Assert.Contains("visual Arcana active: Arcana state Idle speed 1 scale (1.2, 1.2, 1.2)", shown[8]);
-            Assert.Contains("renderer mesh_body on, texture SvenBkb_sven_immortal_body, emission (1, 0.75, 0.25)", shown[8]);
-            Assert.Contains("skin 0, animator Default state Idle, main renderer Default/mesh_body", shown[9]);
-            Assert.Contains("visual Default active: Default state Idle speed 1 scale (1, 1, 1)", shown[9]);
-            Assert.Contains("renderer mesh_body on, texture sven_body, emission (0, 0, 0)", shown[9]);
+            Assert.Contains("Default state Attack2 speed 2 ", shown[8]);
+            Assert.Contains("skin 1, animator Arcana state Idle, main renderer Arcana/mesh_body", shown[9]);
+            Assert.Contains("visual Default hidden", shown[9]);
+            Assert.Contains("visual Arcana active: Arcana state Idle speed 1 scale (1.2, 1.2, 1.2)", shown[9]);
+            Assert.Contains("renderer mesh_body on, texture SvenBkb_sven_immortal_body, emission (1, 0.75, 0.25)", shown[9]);
+            Assert.Contains("skin 0, animator Default state Idle, main renderer Default/mesh_body", shown[10]);
+            Assert.Contains("visual Default active: Default state Idle speed 1 scale (1, 1, 1)", shown[10]);
+            Assert.Contains("renderer mesh_body on, texture sven_body, emission (0, 0, 0)", shown[10]);
             // Death plays once: it is still the state entered at death a second later.
-            string death = Regex.Match(shown[10], @"Default state Death speed 1 scale \(1, 1, 1\) entered [\d.]+").Value;
+            string death = Regex.Match(shown[11], @"Default state Death speed 1 scale \(1, 1, 1\) entered [\d.]+").Value;
             Assert.NotEmpty(death);
-            Assert.Contains(death, shown[11]);
+            Assert.Contains(death, shown[12]);
         }
 
         [Fact]
