@@ -292,7 +292,7 @@ namespace SvenMod
             List<ChildLocator.NameTransformPair> pairs = new List<ChildLocator.NameTransformPair>();
             // Creates a named child under the given parent or the model root and registers it in
             // the child locator under the same name.
-            Transform at(string name, Vector3 localPos, Transform parent = null)
+            Transform AddChild(string name, Vector3 localPos, Transform parent = null)
             {
                 GameObject go = new GameObject(name);
                 go.transform.SetParent(parent ? parent : root.transform, false);
@@ -300,17 +300,17 @@ namespace SvenMod
                 pairs.Add(new ChildLocator.NameTransformPair { name = name, transform = go.transform });
                 return go.transform;
             }
-            Transform mainHurtbox = at("MainHurtbox", new Vector3(0, .95f, 0));
-            Transform headHurtbox = at("HeadHurtbox", new Vector3(0, 1.62f, 0));
-            at("Head", new Vector3(0, 1.6f, 0)); at("Chest", new Vector3(0, 1.25f, 0));
-            at("FootL", new Vector3(.16f, .08f, 0)); at("FootR", new Vector3(-.16f, .08f, 0));
+            Transform mainHurtbox = AddChild("MainHurtbox", new Vector3(0, .95f, 0));
+            Transform headHurtbox = AddChild("HeadHurtbox", new Vector3(0, 1.62f, 0));
+            AddChild("Head", new Vector3(0, 1.6f, 0)); AddChild("Chest", new Vector3(0, 1.25f, 0));
+            AddChild("FootL", new Vector3(.16f, .08f, 0)); AddChild("FootR", new Vector3(-.16f, .08f, 0));
             // Muzzle follows the sword bone when present. Otherwise it sits at a fixed point near
             // the right hand.
             Transform sword1 = defaultVisual ? FindBone(defaultVisual.transform, "sword_1") : null;
             if (sword1)
-                at("Muzzle", Vector3.zero, sword1);
+                AddChild("Muzzle", Vector3.zero, sword1);
             else
-                at("Muzzle", new Vector3(.25f, 1.3f, .45f));
+                AddChild("Muzzle", new Vector3(.25f, 1.3f, .45f));
 
             locator.transformPairs = pairs.ToArray();
 
@@ -372,7 +372,7 @@ namespace SvenMod
             hurtBoxGroup.mainHurtBox = mainBox;
             hurtBoxGroup.bullseyeCount = 1;
 
-            SetupDefaultSkin(root, characterModel);
+            SetupSkins(root, characterModel);
 
             return characterModel;
         }
@@ -381,7 +381,7 @@ namespace SvenMod
         /// Both skins share the same renderer infos. They differ only in which of the Default and
         /// Arcana children is active, and these children must exist under the root.
         /// </summary>
-        private static void SetupDefaultSkin(GameObject root, CharacterModel characterModel)
+        private static void SetupSkins(GameObject root, CharacterModel characterModel)
         {
             ModelSkinController skinController = root.AddComponent<ModelSkinController>();
             SvenModelVariant variant = root.AddComponent<SvenModelVariant>();
@@ -465,7 +465,7 @@ namespace SvenMod
             }
             characterModel.baseRendererInfos = rendererInfos.ToArray();
             characterModel.mainSkinnedMeshRenderer = display.GetComponentInChildren<SkinnedMeshRenderer>(true);
-            SetupDefaultSkin(display, characterModel);
+            SetupSkins(display, characterModel);
             return display;
         }
     }

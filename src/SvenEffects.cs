@@ -110,13 +110,13 @@ namespace SvenMod
             if (body && (kind == SvenEffect.Slash || kind == SvenEffect.StrengthSlash ||
                 kind == SvenEffect.Momentum))
             {
-                bool gold = kind == SvenEffect.StrengthSlash;
+                bool strength = kind == SvenEffect.StrengthSlash;
                 bool immortal = body.skinIndex == 1;
                 foreach (SvenAnimator visual in SvenController.Visuals(body))
                 {
                     SvenSwordTrail trail = visual.GetComponent<SvenSwordTrail>() ??
                         visual.gameObject.AddComponent<SvenSwordTrail>();
-                    trail.Begin(gold, immortal);
+                    trail.Begin(strength, immortal);
                 }
             }
             GameObject go = new GameObject("Sven " + kind);
@@ -391,9 +391,9 @@ namespace SvenMod
             Color ivory = SvenEffects.Ivory;
             if (kind == SvenEffect.Slash || kind == SvenEffect.StrengthSlash)
             {
-                bool gold = kind == SvenEffect.StrengthSlash;
+                bool strength = kind == SvenEffect.StrengthSlash;
                 cleaveVisual = gameObject.AddComponent<SvenCleaveVisual>();
-                cleaveVisual.Initialize(false, gold, immortal, scale);
+                cleaveVisual.Initialize(false, strength, immortal, scale);
                 duration = 0.8f;
             }
             else if (kind == SvenEffect.Momentum)

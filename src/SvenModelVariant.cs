@@ -53,7 +53,7 @@ public sealed class SvenModelVariant : MonoBehaviour
         }
         if (muzzle)
             foreach (Transform transform in active.GetComponentsInChildren<Transform>(true))
-                if (transform.name == (arc ? "sword_1" : "sword_1"))
+                if (transform.name == "sword_1")
                 {
                     muzzle.SetParent(transform, false);
                     muzzle.localPosition = Vector3.zero;

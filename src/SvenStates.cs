@@ -97,12 +97,12 @@ namespace SvenMod
         {
             var direction = GetAimRay().direction;
             var strength = characterBody.HasBuff(SvenBuffs.Strength);
-            var cadence = SvenBalance.SwingDirection((index + (repeated ? 1 : 0)) % 3);
+            var swing = SvenBalance.SwingDirection((index + (repeated ? 1 : 0)) % 3);
             // Strength triples the base coefficient from 5 to 15.
             SvenCombat.Sweep(characterBody, direction, false, 5 * (strength ? 3 : 1),
-                cadence);
+                swing);
             SvenEffects.Local(strength ? SvenEffect.StrengthSlash : SvenEffect.Slash, characterBody,
-                characterBody.corePosition, direction, cadence);
+                characterBody.corePosition, direction, swing);
             SvenAudio.Play("sven_attack0" + (index + 1), characterBody.corePosition, 0.7f, transform);
         }
 
@@ -195,9 +195,9 @@ namespace SvenMod
             base.OnEnter();
             var controller = GetComponent<SvenController>();
             // Which warcry this is, and its effects, depends on the equipped utility variant.
-            var god = skillLocator.utility.skillDef == SvenSkills.Shard;
-            var stance = EntityStateMachine.FindByCustomName(gameObject, "Weapon");
-            if (stance && stance.state is Idle)
+            var shard = skillLocator.utility.skillDef == SvenSkills.Shard;
+            var weapon = EntityStateMachine.FindByCustomName(gameObject, "Weapon");
+            if (weapon && weapon.state is Idle)
             {
                 controller.Play("Warcry", 0.55f);
             }
@@ -207,12 +207,12 @@ namespace SvenMod
                 Time.fixedTime - controller.lastHurt >= 3;
             if (NetworkServer.active)
             {
-                SvenCombat.Warcry(characterBody, god);
+                SvenCombat.Warcry(characterBody, shard);
             }
 
             SvenEffects.Local(SvenEffect.Warcry, characterBody, characterBody.corePosition, Vector3.up,
-                god ? 1.3f : 1);
-            SvenAudio.PlayWarcry(god, characterBody.skinIndex == (byte)SvenSkin.Collector, characterBody.corePosition,
+                shard ? 1.3f : 1);
+            SvenAudio.PlayWarcry(shard, characterBody.skinIndex == (byte)SvenSkin.Collector, characterBody.corePosition,
                 characterBody.transform);
             if (NetworkServer.active && blink)
             {
