@@ -39,7 +39,7 @@ namespace SvenMod
             // Must pick the same cut axis as SvenCleaveVisual.Initialize, with skin 1 counting as
             // immortal and strength applying only to light swings, so hits line up with what is
             // drawn.
-            Vector3 cutAxis = SvenSwingProfiles.Axis(heavy, owner.skinIndex == 1u,
+            Vector3 cutAxis = SvenSwingProfiles.Axis(heavy, owner.skinIndex == (byte)SvenSkin.Collector,
                 !heavy && owner.HasBuff(SvenBuffs.Strength), swing);
             HashSet<HealthComponent> hits = new();
             // Crit is rolled once per sweep, so every target hit by the same swing either crits or
@@ -90,7 +90,7 @@ namespace SvenMod
         {
             if (!NetworkServer.active || !owner) return;
             HashSet<HealthComponent> hits = new();
-            foreach (var collider in Physics.OverlapSphere(position, 8f, LayerIndex.entityPrecise.mask,
+            foreach (var collider in Physics.OverlapSphere(position, SvenBalance.HammerRadius, LayerIndex.entityPrecise.mask,
                 QueryTriggerInteraction.Collide))
             {
                 var hurtbox = collider.GetComponent<HurtBox>();
@@ -104,7 +104,7 @@ namespace SvenMod
                 var hurt = health.GetComponent<SetStateOnHurt>();
                 // A stun applies only to targets with SetStateOnHurt that can be stunned, and
                 // lasts 1.75 s.
-                if (hurt && hurt.canBeStunned) hurt.SetStun(1.75f);
+                if (hurt && hurt.canBeStunned) hurt.SetStun(SvenBalance.Stun);
             }
             SvenEffects.Broadcast(SvenEffect.HammerImpact, owner, position, Vector3.up, 1f);
         }
@@ -193,7 +193,7 @@ namespace SvenMod
             if (body.HasBuff(SvenBuffs.EchoReady)) body.RemoveBuff(SvenBuffs.EchoReady);
             // Clearing before adding makes the cooldown restart at 3 s rather than stacking.
             body.ClearTimedBuffs(SvenBuffs.EchoCooldown);
-            body.AddTimedBuff(SvenBuffs.EchoCooldown, 3f);
+            body.AddTimedBuff(SvenBuffs.EchoCooldown, SvenBalance.EchoCooldown);
         }
         void UpdateEchoStatus()
         {
@@ -227,9 +227,9 @@ namespace SvenMod
                     // MomentumCleave uses a fixed window of 0.15 to 0.8 s, matching the visual's
                     // SweepDelay and Lifetime. Other attacks capture from 18% to 42% of their
                     // duration.
-                    trail.Schedule(state == "MomentumCleave" ? .15f : duration * .18f,
-                        state == "MomentumCleave" ? .8f : duration * .42f,
-                        body.HasBuff(SvenBuffs.Strength), body.skinIndex == 1u);
+                    trail.Schedule(state == "MomentumCleave" ? SvenCleaveVisual.SweepDelay : duration * .18f,
+                        state == "MomentumCleave" ? SvenCleaveVisual.Lifetime : duration * .42f,
+                        body.HasBuff(SvenBuffs.Strength), body.skinIndex == (byte)SvenSkin.Collector);
                 }
                 else visual.GetComponent<SvenSwordTrail>()?.StopCapture();
             }

@@ -29,8 +29,8 @@ internal static class SvenProjectiles
         // the 80 unit travel cap in SvenHammerProjectile normally ends the flight first.
         body.useGravity = false;
         var motion = hammer.GetComponent<ProjectileSimple>();
-        motion.desiredForwardSpeed = 40;
-        motion.lifetime = 2.5f;
+        motion.desiredForwardSpeed = SvenBalance.HammerSpeed;
+        motion.lifetime = SvenBalance.HammerLifetime;
         motion.enableVelocityOverLifetime = false;
         motion.oscillate = false;
 
@@ -102,8 +102,8 @@ public sealed class SvenHammerProjectile : MonoBehaviour
         Vector3 direction = delta / distance;
         // Clamps the last sweep to the remaining budget: with 78 travelled and a 3 unit step, only
         // 2 units are swept.
-        float advance = Mathf.Min(distance, 80 - traveled);
-        if (SvenHammerCollision.TryHit(previous, direction, advance, 0.3f,
+        float advance = Mathf.Min(distance, SvenBalance.HammerRange - traveled);
+        if (SvenHammerCollision.TryHit(previous, direction, advance, SvenBalance.HammerWorldRadius,
             LayerIndex.world.mask, LayerIndex.entityPrecise.mask,
             collider => collider.GetComponent<HurtBox>() is { } box && SvenCombat.Enemy(owner, box.healthComponent),
             out Vector3 hit))
@@ -112,7 +112,7 @@ public sealed class SvenHammerProjectile : MonoBehaviour
             return;
         }
         traveled += advance;
-        if (traveled >= 80)
+        if (traveled >= SvenBalance.HammerRange)
         {
             // Reaching the cap explodes at the exact 80 unit point, not at the current position.
             Impact(owner, previous + direction * advance);

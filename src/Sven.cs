@@ -28,8 +28,8 @@ namespace SvenMod
             var weapon = EntityStateMachine.FindByCustomName(gameObject, "Weapon");
             if (weapon) weapon.SetNextStateToMain();
             characterBody.isSprinting = false;
-            StartAimMode(0.8f);
-            controller.Play("GodStrength", 0.8f);
+            StartAimMode(SvenBalance.StrengthCastDuration);
+            controller.Play("GodStrength", SvenBalance.StrengthCastDuration);
         }
         public override void FixedUpdate()
         {
@@ -43,18 +43,18 @@ namespace SvenMod
             }
             // The activated flag makes the buff and effects happen once, even though the condition
             // stays true on later ticks.
-            if (!activated && fixedAge >= 0.55f)
+            if (!activated && fixedAge >= SvenBalance.StrengthCastPoint)
             {
                 activated = true;
                 if (NetworkServer.active)
                 {
                     controller.ActivateBkb(6f);
-                    SvenBuffs.Refresh(characterBody, SvenBuffs.Strength, 10f);
+                    SvenBuffs.Refresh(characterBody, SvenBuffs.Strength, SvenBalance.StrengthDuration);
                 }
                 SvenEffects.Local(SvenEffect.StrengthCast, characterBody, characterBody.corePosition, Vector3.up, 1f);
                 SvenAudio.Play("sven_gods_strength", characterBody.corePosition, 0.9f);
             }
-            if (isAuthority && fixedAge >= 0.8f)
+            if (isAuthority && fixedAge >= SvenBalance.StrengthCastDuration)
                 outer.SetNextStateToMain();
         }
         public override void OnExit()
@@ -212,7 +212,7 @@ namespace SvenMod
             modelRoot.transform.localRotation = Quaternion.identity;
             // The model root scale of 1.3 matches the display prefab. The hurtbox and aim
             // positions set below are in this scaled space.
-            modelRoot.transform.localScale = Vector3.one * 1.3f;
+            modelRoot.transform.localScale = Vector3.one * SvenBalance.ModelScale;
             defaultVisual = AttachVisual(
                 modelRoot.transform, SvenAssets.Load<GameObject>("SvenModel"), "Default");
             GameObject immortalVisual = AttachVisual(
@@ -436,7 +436,7 @@ namespace SvenMod
             // right after. The false argument leaves the display unregistered for networking.
             GameObject display = PrefabAPI.InstantiateClone(template, "SvenDisplay", false);
             UnityEngine.Object.DestroyImmediate(template);
-            display.transform.localScale = Vector3.one * 1.3f;
+            display.transform.localScale = Vector3.one * SvenBalance.ModelScale;
             GameObject normalDisplay = AttachVisual(
                 display.transform,
                 SvenAssets.Load<GameObject>("SvenModel"), "Default");

@@ -77,7 +77,7 @@ namespace SvenMod
         /// A saved speed stays valid for 0.2 s. Consume reads it once and then clears it, so a
         /// second read returns 0.
         /// </summary>
-        internal void Save(float value, float now) { speed = Math.Max(0f, value); expires = now + 0.2f; }
+        internal void Save(float value, float now) { speed = Math.Max(0f, value); expires = now + SvenBalance.SpeedMemory; }
         internal float Consume(float now) { float value = now <= expires ? speed : 0f; Clear(); return value; }
         internal void Clear() { speed = 0f; expires = -1f; }
     }

@@ -174,7 +174,7 @@ namespace SvenMod
             owner = body;
             // The skin check is honoured only on the first call, because Initialize returns early
             // afterwards.
-            Initialize(body && body.skinIndex == 1);
+            Initialize(body && body.skinIndex == (byte)SvenSkin.Collector);
             // A body with no health component counts as alive.
             var alive = body && (!body.healthComponent || body.healthComponent.alive);
             strength = alive && strengthActive; bkb = alive && bkbActive; warcry = alive && warcryActive;

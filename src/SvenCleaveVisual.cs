@@ -261,7 +261,7 @@ namespace SvenMod
             if (t < 0 || t >= 0.45f) return;
             // The rear crescent has a fixed radius of 3 and covers the back half-circle, from 90°
             // to 270° around the up axis.
-            float r = 3f * Mathf.Lerp(.2f, 1, SvenCleaveVisual.Travel(t));
+            float r = SvenBalance.MomentumRearRadius * Mathf.Lerp(.2f, 1, SvenCleaveVisual.Travel(t));
             for (int step = 0; step <= 40; step++) for (int across = 0; across < 5; across++)
             {
                 float u = (90f + step * 180 / 40f) * Mathf.Deg2Rad;

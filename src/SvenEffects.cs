@@ -111,7 +111,7 @@ namespace SvenMod
                 kind == SvenEffect.Momentum))
             {
                 bool strength = kind == SvenEffect.StrengthSlash;
-                bool immortal = body.skinIndex == 1;
+                bool immortal = body.skinIndex == (byte)SvenSkin.Collector;
                 foreach (SvenAnimator visual in SvenController.Visuals(body))
                 {
                     SvenSwordTrail trail = visual.GetComponent<SvenSwordTrail>() ??
@@ -128,7 +128,7 @@ namespace SvenMod
                 body ? body.transform.forward : Vector3.forward) : Quaternion.identity;
             SvenTransientEffect effect = go.AddComponent<SvenTransientEffect>();
             effect.kind = kind;
-            effect.immortal = body && body.skinIndex == 1;
+            effect.immortal = body && body.skinIndex == (byte)SvenSkin.Collector;
             effect.scale = scale;
             if (kind == SvenEffect.Momentum && body)
             {
@@ -394,19 +394,19 @@ namespace SvenMod
                 bool strength = kind == SvenEffect.StrengthSlash;
                 cleaveVisual = gameObject.AddComponent<SvenCleaveVisual>();
                 cleaveVisual.Initialize(false, strength, immortal, scale);
-                duration = 0.8f;
+                duration = SvenCleaveVisual.Lifetime;
             }
             else if (kind == SvenEffect.Momentum)
             {
                 spinVisual = gameObject.AddComponent<SvenSpinVisual>();
                 spinVisual.Initialize(spinStrength);
-                duration = 0.62f;
+                duration = SvenSpinVisual.Lifetime;
             }
             else if (kind == SvenEffect.HammerImpact)
             {
                 hammerBurst = gameObject.AddComponent<SvenHammerBurst>();
                 hammerBurst.Initialize();
-                duration = 0.8f;
+                duration = SvenHammerBurst.Lifetime;
             }
             else if (kind == SvenEffect.Warcry)
             {

@@ -36,12 +36,12 @@ namespace SvenMod
                 controller.activeSpin?.Cancel();
                 serverSpin = new SvenSpinAttack(characterBody, cast);
                 controller.activeSpin = serverSpin;
-                controller.casts.Begin(cast, 0, 2, Time.fixedTime, 1.1f, SvenMomentumNetwork.Execute);
+                controller.casts.Begin(cast, 0, 2, Time.fixedTime, SvenBalance.SpinDuration, SvenMomentumNetwork.Execute);
             }
             if (NetworkServer.active)
                 controller.ActivateBkb(2f);
-            controller.Play("MomentumCleave", 1.1f);
-            base.StartAimMode(1.1f, false);
+            controller.Play("MomentumCleave", SvenBalance.SpinDuration);
+            base.StartAimMode(SvenBalance.SpinDuration, false);
         }
 
         public override void FixedUpdate()
@@ -49,14 +49,14 @@ namespace SvenMod
             base.FixedUpdate();
             // Speed is sampled once at 0.15 seconds and never lowers the consumed value. With 20
             // stored and a motor moving at 12, the cleave uses 20.
-            if (!started && fixedAge >= 0.15f)
+            if (!started && fixedAge >= SvenBalance.SpinEntry)
             {
                 started = true;
                 boundSpeed = Mathf.Max(boundSpeed, characterMotor ? characterMotor.velocity.magnitude : 0f);
             }
             // A loop instead of an if, so a long frame that passes both swing times still sends
             // both turns. The turn times are 0.15 and 0.55 seconds.
-            while (turns < 2 && fixedAge >= 0.15f + turns * 0.4f)
+            while (turns < 2 && fixedAge >= SvenBalance.SpinEntry + turns * SvenBalance.SpinTurnDuration)
             {
                 Vector3 forward = characterDirection ? characterDirection.forward : transform.forward;
                 if (isAuthority)
@@ -74,7 +74,7 @@ namespace SvenMod
             if (NetworkServer.active)
                 serverSpin?.Advance(fixedAge);
             // Only the authority ends the state. Other peers follow the networked state change.
-            if (isAuthority && fixedAge >= 1.1f)
+            if (isAuthority && fixedAge >= SvenBalance.SpinDuration)
                 outer.SetNextStateToMain();
         }
         public override EntityStates.InterruptPriority GetMinimumInterruptPriority() => EntityStates.InterruptPriority.PrioritySkill;
@@ -159,7 +159,7 @@ namespace SvenMod
 
             // The step is capped so total travel never passes 40. At 50 ticks per second the step
             // is 0.8, and with 39.5 already traveled it is 0.5.
-            float step = Mathf.Min(40f * GetDeltaTime(), 40f - traveled);
+            float step = Mathf.Min(SvenBalance.HammerSpeed * GetDeltaTime(), SvenBalance.AghanimRange - traveled);
             // The sweep uses a 0.5 radius along the step. Only hurtboxes of enemies of this body
             // count as a hit, while world geometry always stops the flight.
             if (SvenHammerCollision.TryHit(characterBody.corePosition, direction, step, 0.5f, LayerIndex.world.mask, LayerIndex.entityPrecise.mask, c => { HurtBox hurt = c.GetComponent<HurtBox>(); return hurt && SvenCombat.Enemy(characterBody, hurt.healthComponent); }, out Vector3 stop))
@@ -167,7 +167,7 @@ namespace SvenMod
                 Finish(stop);
                 return;
             }
-            if (traveled >= 40f || fixedAge >= 1.5f)
+            if (traveled >= SvenBalance.AghanimRange || fixedAge >= SvenBalance.FlightTimeout)
             {
                 Finish(characterBody.corePosition);
                 return;
@@ -236,7 +236,7 @@ namespace SvenMod
             // The explosion fires only if the impact is within 10 units of the body (100 is the
             // squared distance), so a stale or far impact point deals no damage.
             if (NetworkServer.active && (impact - characterBody.corePosition).sqrMagnitude < 100f)
-                SvenCombat.Explode(characterBody, impact, damageStat * 3f, RollCrit());
+                SvenCombat.Explode(characterBody, impact, damageStat * SvenBalance.AghanimHammer, RollCrit());
         }
         public override void FixedUpdate()
         {

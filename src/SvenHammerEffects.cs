@@ -11,7 +11,7 @@ namespace SvenMod
     sealed class SvenHammerBurst : MonoBehaviour
     {
         internal const float Lifetime = 0.8f;
-        const float MaxRadius = 8f;
+        const float MaxRadius = SvenBalance.HammerRadius;
         const float GoldenAngle = 2.3999631f;
         const int Longitude = 64, Latitude = 24, WaveSteps = 96, ArcCount = 14, ArcSteps = 12, SparkCount = 32;
         SvenSpatialMesh shell, wave, trails, arcs;
@@ -327,7 +327,7 @@ namespace SvenMod
 
             // Enemies within 4 units of the origin with clear line of sight hit at once, but not
             // when the origin is already embedded.
-            foreach (var collider in Physics.OverlapSphere(origin, 4f, enemyMask, QueryTriggerInteraction.Collide))
+            foreach (var collider in Physics.OverlapSphere(origin, SvenBalance.HammerEnemyRadius, enemyMask, QueryTriggerInteraction.Collide))
                 if (enemy(collider) && !Physics.Linecast(origin, collider.ClosestPoint(origin), worldMask, QueryTriggerInteraction.Ignore) && (!embedded || worldDistance > 0f))
                 {
                     point = origin;
@@ -337,7 +337,7 @@ namespace SvenMod
             if (distance <= 0f)
                 return hit;
 
-            foreach (var victim in Physics.SphereCastAll(origin, 4f, direction, distance, enemyMask, QueryTriggerInteraction.Collide))
+            foreach (var victim in Physics.SphereCastAll(origin, SvenBalance.HammerEnemyRadius, direction, distance, enemyMask, QueryTriggerInteraction.Collide))
                 if (victim.distance <= worldDistance && (!embedded || victim.distance < worldDistance) && enemy(victim.collider))
                 {
                     var contact = origin + direction * victim.distance;

@@ -32,7 +32,7 @@ public sealed class SvenModelVariant : MonoBehaviour
     /// </summary>
     public void Apply(int index)
     {
-        bool arc = index == 1 && arcana;
+        bool arc = index == (byte)SvenSkin.Collector && arcana;
         normal.SetActive(!arc);
         if (arcana) arcana.SetActive(arc);
         GameObject active = arc ? arcana : normal;

@@ -65,7 +65,7 @@ namespace SvenMod
             strength.cancelSprintingOnActivation = true;
             // The cooldown starts only when the strength state ends, not when it is cast.
             strength.beginSkillCooldownOnSkillEnd = true;
-            Assign(locator.special, strength, Create("MOMENTUM", "iconCleaveImmortal", typeof(SvenMomentum), "Weapon", 7));
+            Assign(locator.special, strength, Create("MOMENTUM", "iconCleaveImmortal", typeof(SvenMomentum), "Weapon", SvenBalance.MomentumCooldown));
             Content.AddEntityState(typeof(SvenFlightExit));
             // allSkills is read back after every slot, the relic among them, has been added, so it
             // lists all of them.

@@ -41,8 +41,8 @@ namespace SvenMod
             var radial = new Vector3(Mathf.Sin(clamped * Mathf.Deg2Rad), 0, Mathf.Cos(clamped * Mathf.Deg2Rad));
             // The point is projected onto the clamped ray, limited to the 20 radius and the plus
             // or minus 3 height of the volume.
-            return radial * Mathf.Clamp(Vector3.Dot(local, radial), 0, 20) +
-                Vector3.up * Mathf.Clamp(local.y, -3, 3);
+            return radial * Mathf.Clamp(Vector3.Dot(local, radial), 0, SvenBalance.MomentumRadius) +
+                Vector3.up * Mathf.Clamp(local.y, -SvenBalance.MomentumHalfThickness, SvenBalance.MomentumHalfThickness);
         }
 
         /// <summary>
@@ -104,8 +104,8 @@ namespace SvenMod
             for (var pass = 0; pass < 8; pass++)
             {
                 var flat = new Vector3(local.x, 0, local.z);
-                point = collider.ClosestPoint(origin + Vector3.ClampMagnitude(flat, 20) +
-                    Vector3.up * Mathf.Clamp(local.y, -3, 3));
+                point = collider.ClosestPoint(origin + Vector3.ClampMagnitude(flat, SvenBalance.MomentumRadius) +
+                    Vector3.up * Mathf.Clamp(local.y, -SvenBalance.MomentumHalfThickness, SvenBalance.MomentumHalfThickness));
                 var next = point - origin;
                 if (Contains(next))
                 {
@@ -184,10 +184,10 @@ namespace SvenMod
 
                 // Turn 0 starts 0.15 s into the state and turn 1 at 0.55 s; each takes 0.4 s for a
                 // full circle.
-                var age = stateAge - 0.15f - index * 0.4f;
+                var age = stateAge - SvenBalance.SpinEntry - index * SvenBalance.SpinTurnDuration;
                 // Near the end the sweep snaps to 360 so float error cannot leave a sliver
                 // unswept.
-                var sweep = age >= 0.399999f ? 360 : Mathf.Clamp01(age / 0.4f) * 360;
+                var sweep = age >= 0.399999f ? 360 : Mathf.Clamp01(age / SvenBalance.SpinTurnDuration) * 360;
                 // The sweep advances in slices of at most 12 degrees, so a long frame still tests
                 // every angle. For example, 50 degrees becomes 12, 12, 12, 12, 2.
                 while (turn.swept < sweep && !canceled && body.healthComponent.alive)
@@ -198,8 +198,8 @@ namespace SvenMod
                     // The -25.3 offset matches the start angle of SvenSpinVisual. A turn's hit set
                     // stops a target being hit twice in one turn, but the second turn can hit it
                     // again.
-                    SvenCombat.Spin(body, coefficient, turn.frame, -25.3f + from, -25.3f + to, turn.hit,
-                        turn.crit);
+                    SvenCombat.Spin(body, coefficient, turn.frame, SvenBalance.SpinStartDegrees + from,
+                        SvenBalance.SpinStartDegrees + to, turn.hit, turn.crit);
                 }
             }
         }
@@ -284,7 +284,7 @@ namespace SvenMod
                 return;
             }
 
-            const float radius = 20;
+            const float radius = SvenBalance.MomentumRadius;
             for (var band = 0; band < bands.Length; band++)
             {
                 float minor = radius * (band == 1 ? 0.035f : band == 0 ? 0.085f : 0.05f);
@@ -295,9 +295,9 @@ namespace SvenMod
                     var unit = step / (float)Steps;
                     // Each step lights up once the sweep passes it, fades in over 15 ms, and fades
                     // out by 0.22 s.
-                    var age = time - unit * 0.4f;
+                    var age = time - unit * SvenBalance.SpinTurnDuration;
                     var fade = age < 0 ? 0 : Mathf.Clamp01(age / 0.015f) * Mathf.Clamp01(1 - age / 0.22f);
-                    var angle = (-25.3f + unit * 360) * Mathf.Deg2Rad;
+                    var angle = (SvenBalance.SpinStartDegrees + unit * 360) * Mathf.Deg2Rad;
                     var radial = new Vector3(Mathf.Sin(angle), 0, Mathf.Cos(angle));
                     var center = radial * reach +
                         Vector3.up * (band == 2 ? Mathf.Sin(angle * 2) * 0.65f : 0);
@@ -329,9 +329,9 @@ namespace SvenMod
                     // each ribbon uses two crossed strips, which is why a trail has 24 strips.
                     var strip = sample * 4 + trail;
                     var unit = (strip + 0.5f) / ribbons;
-                    var age = time - unit * 0.4f;
+                    var age = time - unit * SvenBalance.SpinTurnDuration;
                     var fade = age < 0 ? 0 : Mathf.Clamp01(age / 0.015f) * Mathf.Clamp01(1 - age / 0.22f);
-                    var angle = (-25.3f + unit * 360) * Mathf.Deg2Rad;
+                    var angle = (SvenBalance.SpinStartDegrees + unit * 360) * Mathf.Deg2Rad;
                     var radial = new Vector3(Mathf.Sin(angle), 0, Mathf.Cos(angle));
                     var azimuth = new Vector3(radial.z, 0, -radial.x);
                     // This is a fixed per-ribbon pseudo-random value from 0 to 1, so the shape is

@@ -29,7 +29,7 @@ namespace SvenMod
             if (!receivedSwing)
             {
                 index = controller.nextAttack % 3;
-                duration = 0.9f / Mathf.Max(0.1f, attackSpeedStat);
+                duration = SvenBalance.PrimaryInterval / Mathf.Max(0.1f, attackSpeedStat);
                 // The echo fires only if the hit time falls after the shared echo cooldown.
                 echo = controller.HasRelic(SvenSkills.Echo) &&
                     Time.fixedTime + duration * (index == 1 ? 0.276f : 0.345f) >= controller.echoReadyAt;
@@ -65,7 +65,7 @@ namespace SvenMod
                 {
                     // The 3 s echo cooldown starts at the first hit, not at the start of the
                     // swing.
-                    controller.echoReadyAt = Time.fixedTime + 3;
+                    controller.echoReadyAt = Time.fixedTime + SvenBalance.EchoCooldown;
                     controller.BeginEchoCooldown();
                 }
 
@@ -99,7 +99,7 @@ namespace SvenMod
             var strength = characterBody.HasBuff(SvenBuffs.Strength);
             var swing = SvenBalance.SwingDirection((index + (repeated ? 1 : 0)) % 3);
             // Strength triples the base coefficient from 5 to 15.
-            SvenCombat.Sweep(characterBody, direction, false, 5 * (strength ? 3 : 1),
+            SvenCombat.Sweep(characterBody, direction, false, SvenBalance.Primary * (strength ? 3 : 1),
                 swing);
             SvenEffects.Local(strength ? SvenEffect.StrengthSlash : SvenEffect.Slash, characterBody,
                 characterBody.corePosition, direction, swing);
@@ -129,7 +129,7 @@ namespace SvenMod
             // base 0.9 s.
             if (float.IsNaN(duration) || float.IsInfinity(duration) || duration <= 0)
             {
-                duration = 0.9f;
+                duration = SvenBalance.PrimaryInterval;
             }
 
             receivedSwing = true;
@@ -165,9 +165,9 @@ namespace SvenMod
                         owner = gameObject,
                         position = aim.origin,
                         rotation = Util.QuaternionSafeLookRotation(aim.direction),
-                        damage = damageStat * 6,
+                        damage = damageStat * SvenBalance.Hammer,
                         crit = RollCrit(),
-                        speedOverride = 40
+                        speedOverride = SvenBalance.HammerSpeed
                     });
                 }
 
@@ -217,7 +217,7 @@ namespace SvenMod
             if (NetworkServer.active && blink)
             {
                 var direction = GetAimRay().direction.normalized;
-                var distance = 30f;
+                var distance = SvenBalance.BlinkRange;
                 if (Physics.SphereCast(characterBody.corePosition, 0.65f, direction, out var trace, distance,
                     LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {

@@ -74,8 +74,8 @@ namespace SvenMod
         private static Vector3 Project(Vector3 local, bool heavy, Vector3 cutAxis, bool rear)
         {
             if (rear)
-                return Vector3.ClampMagnitude(new Vector3(local.x, 0f, Mathf.Min(0f, local.z)), 3f)
-                    + Vector3.up * Mathf.Clamp(local.y, -6f, 6f);
+                return Vector3.ClampMagnitude(new Vector3(local.x, 0f, Mathf.Min(0f, local.z)), SvenBalance.MomentumRearRadius)
+                    + Vector3.up * Mathf.Clamp(local.y, -SvenBalance.MomentumHalfHeight, SvenBalance.MomentumHalfHeight);
             float scale = TransverseScale(heavy, cutAxis); float cut = Vector3.Dot(local, cutAxis) / scale;
             float half = SvenBalance.SweepAngle(heavy) * .5f * Mathf.Deg2Rad;
             float angle = Mathf.Clamp(Mathf.Atan2(cut, local.z), -half, half);
