@@ -36,11 +36,11 @@ internal static class SvenLookingGlass
             // Proc coefficient per skill: 1 for damaging hits, 0 for the buff skills, and -1 for
             // the rest.
             foreach (string key in new[] { "PRIMARY", "HAMMER", "AGHANIM", "MOMENTUM" })
-                skills["SVEN_" + key + "_NAME"] = 1;
+                skills[SvenSurvivor.PREFIX + key + "_NAME"] = 1;
             foreach (string key in new[] { "WARCRY", "SHARD" })
-                skills["SVEN_" + key + "_NAME"] = 0;
+                skills[SvenSurvivor.PREFIX + key + "_NAME"] = 0;
             foreach (string key in new[] { "STRENGTH", "ECHO", "BLINK", "BKB" })
-                skills["SVEN_" + key + "_NAME"] = -1;
+                skills[SvenSurvivor.PREFIX + key + "_NAME"] = -1;
             extra["SVEN_MOMENTUM_NAME"] = Language.currentLanguage?.name == "zh-CN"
                 ? "\n旋斩两圈，每圈对同一目标结算一次，触发系数均为1。"
                 : "\nTwo circular strikes. Each can hit a target once, with a proc coefficient of 1 per hit.";

@@ -16,7 +16,7 @@ using UnityEngine.Networking;
 #pragma warning disable 618
 namespace SvenMod
 {
-    [BepInPlugin("LORDAFEN.Sven", "Sven", "0.2.1")]
+    [BepInPlugin(SvenPlugin.MODUID, "Sven", SvenPlugin.MODVERSION)]
     [BepInDependency("com.bepis.r2api", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("droppod.lookingglass", BepInDependency.DependencyFlags.SoftDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.EveryoneNeedSameModVersion)]
@@ -50,7 +50,7 @@ namespace SvenMod
             SvenAudio.Init();
             SvenLookingGlass.Init();
             new ContentPacks().Initialize();
-            Log.Info("Sven 0.2.1 initialized; independent content pack loading.");
+            Log.Info($"Sven {MODVERSION} initialized; independent content pack loading.");
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace SvenMod
             // relic def is assigned to it.
             var relic = prefab.AddComponent<GenericSkill>();
             relic.skillName = "SvenRelic";
-            relic.loadoutTitleToken = "SVEN_RELIC_TITLE";
+            relic.loadoutTitleToken = SvenSurvivor.PREFIX + "RELIC_TITLE";
             prefab.GetComponent<SvenController>().relic = relic;
             Echo = Create("ECHO", "iconEcho", typeof(Idle), "Stance", 0);
             Blink = Create("BLINK", "iconBlink", typeof(Idle), "Stance", 0);
@@ -78,8 +78,8 @@ namespace SvenMod
             var definition = ScriptableObject.CreateInstance<SvenSkillDef>();
             definition.skillName = "Sven" + token;
             definition.name = definition.skillName;
-            definition.skillNameToken = "SVEN_" + token + "_NAME";
-            definition.skillDescriptionToken = "SVEN_" + token + "_DESC";
+            definition.skillNameToken = SvenSurvivor.PREFIX + token + "_NAME";
+            definition.skillDescriptionToken = SvenSurvivor.PREFIX + token + "_DESC";
             definition.icon = SvenAssets.Icon(icon);
             // The keyword is picked by the token string, so renaming a token drops its keyword.
             if (token == "HAMMER" || token == "AGHANIM")

@@ -39,7 +39,7 @@ namespace SvenMod
         /// <summary>
         /// Every key gets the SVEN_ prefix, so callers pass only the suffix.
         /// </summary>
-        private static void Add(string key, string en, string zh) { LanguageAPI.Add("SVEN_" + key, en, "en"); LanguageAPI.Add("SVEN_" + key, zh, "zh-CN"); }
+        private static void Add(string key, string en, string zh) { LanguageAPI.Add(SvenSurvivor.PREFIX + key, en, "en"); LanguageAPI.Add(SvenSurvivor.PREFIX + key, zh, "zh-CN"); }
         /// <summary>
         /// Name and description share the key stem; each pair is English first, then Chinese.
         /// </summary>
