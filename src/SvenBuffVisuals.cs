@@ -240,7 +240,7 @@ namespace SvenMod
                 {
                     // The strands are spaced evenly around the blade. With 3 strands the phase
                     // offsets are 0, 2.09 and 4.19 radians.
-                    var line = weaponEnergy[i]; var phase = time * 7f + i * (float)System.Math.PI * 2f / weaponEnergy.Length;
+                    var line = weaponEnergy[i]; var phase = time * 7f + i * Mathf.PI * 2f / weaponEnergy.Length;
                     var axis = (bladeTip - leftHand); var side = Vector3.Cross(axis.normalized, transform.forward).normalized;
                     for (var p = 0; p < line.positionCount; ++p)
                     {
